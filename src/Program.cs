@@ -154,9 +154,9 @@ namespace DimInsHelper
                             QuoteLiteral(argParser.ParameterValue("DEST")));
 
                         int result = myConnection.ExecuteNonQuery(sql);
-                        // Exit 0 only when ExecuteNonQuery reports 0. Any other count, including
-                        // -1, exits with -1.
-                        if (result == 0)
+                        // SQL Server answers CREATE DATABASE without a row count, so ExecuteNonQuery
+                        // reports -1 on success. Any other answer exits with -1.
+                        if (result == -1)
                             Environment.Exit(0);
                         else
                             Environment.Exit(-1);
