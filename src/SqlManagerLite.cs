@@ -152,21 +152,21 @@ namespace DimInsHelper
                                 case "System.String":
                                     // A column name repeated in the result makes Dictionary.Add
                                     // throw, which is caught below and ends the process.
-                                    myDictionary.Add(sdr.GetName(i).ToString(), sdr.GetString(i));
+                                    myDictionary.Add(sdr.GetName(i).ToString(), sdr.IsDBNull(i) ? null : sdr.GetString(i));
                                     break;
 
                                 case "System.Int32":
-                                    myDictionary.Add(sdr.GetName(i).ToString(), sdr.GetInt32(i).ToString());
+                                    myDictionary.Add(sdr.GetName(i).ToString(), sdr.IsDBNull(i) ? null : sdr.GetInt32(i).ToString());
                                     break;
 
                                 case "System.DateTime":
-                                    myDictionary.Add(sdr.GetName(i).ToString(), sdr.GetDateTime(i).ToString());
+                                    myDictionary.Add(sdr.GetName(i).ToString(), sdr.IsDBNull(i) ? null : sdr.GetDateTime(i).ToString());
                                     break;
 
                                 default:
-                                    // A DBNull value does not reach this default case. Its
-                                    // declared field type still matches a case, and the Get call
-                                    // then throws, which is caught by the general handler.
+                                    // A DBNull value in a string, int or DateTime column is
+                                    // stored as null by its case above. Any other column type
+                                    // ends here, NULL or not.
                                     throw new InvalidCastException("Nem kezelt típus az SQL eredményben.") { Data = { { "type", castType } } };
                             }
                         }
@@ -256,7 +256,7 @@ namespace DimInsHelper
             // If the connection is closed, Execute returns null and the indexing throws a
             // NullReferenceException.
             List<Dictionary<string, string>> resultDictionary = Execute("select user_name() as 'value'");
-            return resultDictionary[0]["value"].ToString();
+            return resultDictionary[0]["value"];
         }
 
 
