@@ -152,15 +152,15 @@ namespace DimInsHelper
                                 case "System.String":
                                     // A column name repeated in the result makes Dictionary.Add
                                     // throw, which is caught below and ends the process.
-                                    myDictionary.Add(sdr.GetName(i).ToString(), sdr.IsDBNull(i) ? null : sdr.GetString(i));
+                                    myDictionary.Add(sdr.GetName(i), sdr.IsDBNull(i) ? null : sdr.GetString(i));
                                     break;
 
                                 case "System.Int32":
-                                    myDictionary.Add(sdr.GetName(i).ToString(), sdr.IsDBNull(i) ? null : sdr.GetInt32(i).ToString());
+                                    myDictionary.Add(sdr.GetName(i), sdr.IsDBNull(i) ? null : sdr.GetInt32(i).ToString());
                                     break;
 
                                 case "System.DateTime":
-                                    myDictionary.Add(sdr.GetName(i).ToString(), sdr.IsDBNull(i) ? null : sdr.GetDateTime(i).ToString());
+                                    myDictionary.Add(sdr.GetName(i), sdr.IsDBNull(i) ? null : sdr.GetDateTime(i).ToString());
                                     break;
 
                                 default:
