@@ -266,13 +266,10 @@ namespace DimInsHelper
         /// </summary>
         static ArgsParserLite InitArgsParserLite()
         {
-
-            ArgsParserLite ap;
             try
             {
                 // Strict mode makes any malformed argument throw here instead of being ignored.
-                ap  = new ArgsParserLite(true);
-                return ap;
+                return new ArgsParserLite(true);
             }
 
             catch (FormatException formatEx)

@@ -229,8 +229,7 @@ namespace DimInsHelper
             {
                 // For DDL and RESTORE statements, SQL Server usually reports -1 rather than a row
                 // count.
-                int returnValue = sqlCommand.ExecuteNonQuery();
-                return returnValue;
+                return sqlCommand.ExecuteNonQuery();
             }
             catch (Exception ex)
             {
